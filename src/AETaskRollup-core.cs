@@ -8,12 +8,10 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 
-using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.WebControls;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Security;
 
 
 namespace AETaskRollupWebpart
@@ -572,9 +570,9 @@ namespace AETaskRollupWebpart
 
 
         /////////////////////////////////////// list type values
-        protected ListTypes _ListType = ListTypes.TaskList;
+        protected ListTypes _ListType = ListTypes.Tasks;
         /// <summary>
-        /// Selects which kind of list is rolled up; the default is TaskList.
+        /// Selects which kind of list is rolled up; the default is Tasks.
         /// </summary>
         [Personalizable]
         [WebDisplayName("List Type")]

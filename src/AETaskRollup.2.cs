@@ -9,12 +9,8 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.WebPartPages.Communication;
 using Microsoft.Win32;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Administration.Claims;
-using Microsoft.SharePoint.Administration.Health;
-using Microsoft.SharePoint.Administration.Backup;
 
 namespace AETaskRollupWebpart
 {

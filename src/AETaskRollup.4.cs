@@ -9,17 +9,12 @@ using System.Web.UI;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Utilities;
 
 namespace AETaskRollupWebpart
 {
     public partial class AETaskRollup : System.Web.UI.WebControls.WebParts.WebPart
     {
-        public AETaskRollup()
-        {
-        }
-
         public static string licenseInfo = "";
         private static int AETaskRollupInstanceCounter = 0;
         private string ErrorLog = "";

@@ -7,7 +7,6 @@ using System.Data;
 using System.Data.SqlClient;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Utilities;
 using System.Globalization;
 using System.Web;

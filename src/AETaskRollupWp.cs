@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.ComponentModel;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
 using System.Data;
 using System.Security.Principal;
 using System.Globalization;
