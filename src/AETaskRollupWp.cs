@@ -1384,7 +1384,9 @@ namespace AETaskRollupWebpart
                  }
         webPart.Context.Response.Write("\n");
                 }
-                webPart.Context.Response.End();
+                webPart.Context.Response.Flush();
+                webPart.Context.Response.SuppressContent = true;
+                webPart.Context.ApplicationInstance.CompleteRequest();
        }
        catch (System.Exception localE)
        {
