@@ -158,11 +158,14 @@ namespace AETaskRollupHost
 
     static class Program
     {
+        static string folder;
+        static AppHost host;
+
         static void Main(string[] args)
         {
-            string folder = args.Length > 0 ? args[0] : ".";
+            folder = args.Length > 0 ? args[0] : ".";
             string port = args.Length > 1 ? args[1] : "8080";
-            AppHost host = AppHost.Create(folder);
+            host = AppHost.Create(folder);
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
@@ -170,11 +173,27 @@ namespace AETaskRollupHost
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(delegate { Serve(host, context); });
+                ThreadPool.QueueUserWorkItem(delegate { Serve(context); });
             }
         }
 
-        static void Serve(AppHost host, HttpListenerContext context)
+        /// <summary>ASP.NET unloads the application when its files change; it then starts anew.</summary>
+        static HostResponse Process(string verb, string url, string[] headers, byte[] body)
+        {
+            AppHost current = host;
+            try
+            {
+                return current.Process(verb, url, headers, body);
+            }
+            catch (AppDomainUnloadedException)
+            {
+                lock (folder)
+                    if (host == current) host = AppHost.Create(folder);
+                return host.Process(verb, url, headers, body);
+            }
+        }
+
+        static void Serve(HttpListenerContext context)
         {
             try
             {
@@ -186,7 +205,7 @@ namespace AETaskRollupHost
                 }
                 MemoryStream body = new MemoryStream();
                 context.Request.InputStream.CopyTo(body);
-                HostResponse response = host.Process(context.Request.HttpMethod, context.Request.RawUrl, headers.ToArray(), body.ToArray());
+                HostResponse response = Process(context.Request.HttpMethod, context.Request.RawUrl, headers.ToArray(), body.ToArray());
                 context.Response.StatusCode = response.Status;
                 foreach (KeyValuePair<string, string> h in response.Headers)
                 {
