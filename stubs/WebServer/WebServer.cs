@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -48,6 +49,9 @@ namespace AETaskRollupHost
         /// </summary>
         public HostResponse Process(string verb, string pathAndQuery, string[] headers, byte[] body)
         {
+            // as IIS, never serve the application's bin and App_Data folders
+            if (Regex.IsMatch(pathAndQuery, "^/(bin|App_Data)(/|$)", RegexOptions.IgnoreCase))
+                return new HostResponse { Status = 404, Body = new byte[0] };
             WorkerRequest request = new WorkerRequest(verb, pathAndQuery, headers, body);
             ThreadPool.QueueUserWorkItem(delegate { HttpRuntime.ProcessRequest(request); });
             request.Done.WaitOne();
@@ -64,9 +68,12 @@ namespace AETaskRollupHost
         public readonly ManualResetEvent Done = new ManualResetEvent(false);
         public readonly HostResponse Response = new HostResponse { Status = 200 };
 
+        readonly string page;
+
         public WorkerRequest(string verb, string pathAndQuery, string[] headers, byte[] body)
             : base(Page(pathAndQuery), Query(pathAndQuery), TextWriter.Null)
         {
+            page = Page(pathAndQuery);
             this.verb = verb;
             this.headers = headers;
             this.body = body ?? new byte[0];
@@ -86,6 +93,12 @@ namespace AETaskRollupHost
         }
 
         public override string GetHttpVerbName() { return verb; }
+
+        // The whole path names the file: there is no path info after a folder name.
+        public override string GetUriPath() { return "/" + page; }
+        public override string GetFilePath() { return "/" + page; }
+        public override string GetPathInfo() { return ""; }
+        public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, page); }
 
         public override string GetKnownRequestHeader(int index)
         {
