@@ -1302,7 +1302,7 @@ namespace AETaskRollupWebpart
       if (!string.IsNullOrEmpty(webPart.groupBy)) hideColDelt=1;
       for (int k = 0; k < webPart.headers.Length; k++)
       {
-      if (webPart.headers[k].StartsWith("!") || (webPart.headers[k] == webPart.groupBy && webPart.hideGroupBy) || (webPart.columns[k] == webPart.groupBy && webPart.hideGroupBy)) webPart.Grid.Columns[k+hideColDelt].Visible = false;
+      if (webPart.headers[k].StartsWith("!") || (!string.IsNullOrEmpty(webPart.groupBy) && webPart.hideGroupBy && (webPart.headers[k] == webPart.groupBy || webPart.columns[k] == webPart.groupBy))) webPart.Grid.Columns[k+hideColDelt].Visible = false;
       }
       }
 
