@@ -21,6 +21,7 @@
     <a href="grouped.aspx">Grouped</a> | <a href="filter.aspx">Search filter</a> |
     <a href="kpi.aspx">KPI tiles</a> | <a href="connection.aspx">Connection</a> |
     <a href="formats.aspx">Column formats and totals</a> | <a href="licence.aspx">Licence</a> |
+    <a href="scope.aspx">Scope</a> |
     <a href="?ToolPaneView=2">Tool pane</a> | <a href="?wp=1&amp;listtype=107&amp;filter=open&amp;max=3&amp;template=Title;Status;DueDate&amp;footer=none">Tile</a> |
     <a href="?aetrace=1">Trace</a> | <a href="?AEdisabled=1">Disabled</a>
   </p>
