@@ -30,6 +30,7 @@ namespace AETaskRollup.Tests
             Assert.Contains("<td>no</td>", Row(page, "Bravo"));
             Assert.Contains("<td><a href='http://example.test/d'> Delta page</a></td>", Row(page, "Delta"));
             Assert.Contains("<img src='/_layouts/15/images/AETaskRollupWebpart/priority_high.gif' border=0 title='(1) High'>", alpha);
+            Assert.Contains("showModalDialog({url:'/Lists/TasksA/NewForm.aspx', title:'Add new task', dialogReturnValueCallback:RefreshCallback})}tdql1();\" href=\"#\">New</a></td>", alpha);
             // "!Modified" is fetched but hidden
             Assert.DoesNotContain("Sort$Modified", page);
         }
