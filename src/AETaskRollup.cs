@@ -33,7 +33,7 @@ namespace AETaskRollupWebpart
                     if (trace)
                         DebugLog += "<li>Column "+i+"="+columns[i];
                     // No wrap on text, and right align table headers
-                    e.Row.Cells[j].Attributes.Add("style", "padding-right:4px");
+                    e.Row.Cells[j].Style.Add("padding-right", "4px");
                     if (columns[i] == "PercentComplete" && !showPercentBar || (columns[i] == "DueDate" && formats[i].StartsWith("/days")) || ColSumNames.Contains(columns[i]))
                     {
                         e.Row.Cells[j].HorizontalAlign = HorizontalAlign.Right;
@@ -204,7 +204,7 @@ namespace AETaskRollupWebpart
                                 if(trace)
                                     DebugLog += "|" + isRed + "|" + status;
                                 if (isRed && status!="completed.gif" && status != "Completed")
-                                    e.Row.Cells[k].Attributes.Add("style", "color:red");
+                                    e.Row.Cells[k].Style.Add("color", "red");
                                 if (formats[i] == "/verbose")
                                 {
                                     string verbose = "";

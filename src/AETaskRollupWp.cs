@@ -275,6 +275,7 @@ namespace AETaskRollupWebpart
             }
             parentUrl = parentWebUrl;
            }
+           ArrayList expandedUsers = new ArrayList();
            foreach (DataColumn col in row.Row.Table.Columns)
            {
             int featInd = System.Array.IndexOf(webPart.columns, col.Caption);
@@ -338,7 +339,7 @@ namespace AETaskRollupWebpart
              if (!string.IsNullOrEmpty(iconUrl ))
               siteTitle = "<img border=0 class=AECWicon src='" + iconUrl +"'"+ webPart.iconSize + " title='" + HttpUtility.HtmlEncode(myList.ParentWeb.Title) + "..'>";
              }
-             row["Site"] = "<a href='" + parentWebUrl + "' title='go to the Site..'>"+ siteTitle + "</a>";
+             row["Site"] = "<a href='" + (parentWebUrl == "" ? "/" : parentWebUrl) + "' title='go to the Site..'>"+ siteTitle + "</a>";
              }
              row["ParentWebUrl"] = parentWebUrl;
              row["Site2"] = myList.ParentWeb.Title;
@@ -436,9 +437,7 @@ namespace AETaskRollupWebpart
               if (userIndex == 0) row[col.Caption] = fieldValue.LookupValue;
               else
               {
-               dtAdd.ImportRow(row.Row);
-               int nrows = dtAdd.Rows.Count;
-               dtAdd.Rows[nrows - 1]["AssignedTo"] = fieldValue.LookupValue;
+               expandedUsers.Add(fieldValue.LookupValue);
                if (webPart.trace) webPart.DebugLog += " ..expanding";
               }
               }
@@ -604,6 +603,12 @@ namespace AETaskRollupWebpart
             }
 
             j++;
+           }
+           foreach (string user in expandedUsers)
+           {
+            dtAdd.ImportRow(row.Row);
+            int nrows = dtAdd.Rows.Count;
+            dtAdd.Rows[nrows - 1]["AssignedTo"] = user;
            }
            count++;
            }

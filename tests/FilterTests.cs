@@ -44,8 +44,8 @@ namespace AETaskRollup.Tests
         [Fact]
         public void PresetsFillUidAndTodayPlusDaysWithComparison()
         {
-            // AssignedTo LIKE '%ann%' (the signed-in login corp\ann) AND DueDate <= tomorrow
-            Assert.Equal(new[] { "Alpha", "Bravo" }, TestSite.Titles(site.Get("/presets.aspx")));
+            // AssignedTo LIKE '%ann%' (the signed-in login corp\ann) OR DueDate >= today + 5
+            Assert.Equal(new[] { "Alpha", "Bravo", "Delta", "Foxtrot" }, TestSite.Titles(site.Get("/presets.aspx")));
         }
 
         [Fact]

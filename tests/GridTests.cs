@@ -61,9 +61,12 @@ namespace AETaskRollup.Tests
         [Fact]
         public void SuppressAndGroupByQueryStringChangeTheGroups()
         {
-            var page = site.Get("/grouped.aspx?groupby=AssignedTo");
-            // one row per assignee of a multi-user item: Bravo is in both groups
-            Assert.Equal(2, TestSite.Titles(page).Count(t => t == "Bravo"));
+            var page = site.Get("/rollup.aspx?groupby=AssignedTo");
+            // one row per assignee of a multi-user item: Bravo is in both groups, the copy as complete as the row
+            var bravo = Regex.Matches(page.Text, ">Bravo</a></td>(.*?)</tr>", RegexOptions.Singleline).Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(2, bravo.Count);
+            Assert.Equal(bravo[0], bravo[1]);
+            Assert.Contains("<a href='/' title='go to the Site..'>Root</a>", bravo[1]);
             Assert.Contains("AssignedTo : Ann Lee</td>", page.Text);
             page = site.Get("/grouped.aspx?groupby=Phase/suppress");
             Assert.Contains("</a> Build</td>", page.Text);

@@ -27,6 +27,9 @@ namespace AETaskRollup.Tests
             Assert.Contains("width:100%;height:100%'>&nbsp;</div><div align=center style='color:#fff;", alpha);
             Assert.Contains("<td align=\"right\">$10.50</td><td>yes</td>", alpha);
             Assert.Contains("<td>Ann Lee, Ben Ross</td>", Row(page, "Bravo"));
+            // past due: red and right-aligned; the header keeps its padding beside the alignment
+            Assert.Contains("<td title=\"days remaining until due\" style=\"color:red;text-align:right;\">-1 </td>", Row(page, "Bravo"));
+            Assert.Contains("style=\"padding-right:4px;text-align:right;white-space:nowrap;\"><a href=\"javascript:__doPostBack(&#39;wp$ctl00&#39;,&#39;Sort$DueDate&#39;)\">Due</a>", page);
             Assert.Contains("<td>no</td>", Row(page, "Bravo"));
             Assert.Contains("<td><a href='http://example.test/d'> Delta page</a></td>", Row(page, "Delta"));
             Assert.Contains("<img src='/_layouts/15/images/AETaskRollupWebpart/priority_high.gif' border=0 title='(1) High'>", alpha);
@@ -39,10 +42,10 @@ namespace AETaskRollup.Tests
         public void VerboseDatesAndDateFormats()
         {
             string page = site.Get("/verbose.aspx").Text;
-            Assert.Contains("<td style=\"color:red\">Yesterday</td><td>" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + "</td>", Row(page, "Bravo"));
+            Assert.Contains("<td style=\"color:red;\">Yesterday</td><td>" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + "</td>", Row(page, "Bravo"));
             Assert.Contains("<td>Tomorrow</td>", Row(page, "Charlie"));
             Assert.Contains("<td>in 5 days</td>", Row(page, "Foxtrot"));
-            Assert.Contains("<td style=\"color:red\">10 days ago</td>", Row(page, "Alpha"));
+            Assert.Contains("<td style=\"color:red;\">10 days ago</td>", Row(page, "Alpha"));
         }
 
         [Fact]

@@ -18,6 +18,7 @@ namespace AETaskRollup.Tests
             Assert.Equal(new List<string> { "Alpha", "Bravo", "Charlie", "Delta", "Foxtrot" }, TestSite.Titles(page));
             Assert.Contains("<a href='/sub/Lists/TasksC/DispForm.aspx?ID=1&Source=", page.Text);
             Assert.Contains("<a href='/sub' title='go to the Site..'>Sub</a>", page.Text);
+            Assert.Contains("<a href='/' title='go to the Site..'>Root</a>", page.Text);
             Assert.Contains("title='go to Task List..' target=_top>Tasks B</a>", page.Text);
             Assert.Contains("Ann Lee, Ben Ross", page.Text);
             Assert.Contains("Nbr. of Tasks found: 5", page.Text);
