@@ -1,4 +1,4 @@
-<%@ Page Language="C#" %>
+<%@ Page Language="C#" MasterPageFile="~/Site.master" Title="Task Rollup: connection" %>
 <%@ Register TagPrefix="ae" Namespace="AETaskRollupWebpart" Assembly="AETaskRollup" %>
 <%@ Import Namespace="System.Web.UI.WebControls.WebParts" %>
 <script runat="server">
@@ -17,14 +17,8 @@
         Connected.SetConnectionInterface(new TextBoxFieldProvider(Value));
     }
 </script>
-<!DOCTYPE html>
-<html>
-<head><title>Task Rollup: connection</title></head>
-<body>
-  <form runat="server">
+<asp:Content ContentPlaceHolderID="Main" runat="server">
     Assigned to: <asp:TextBox ID="Value" runat="server" /> <asp:Button runat="server" Text="Send" />
     <ae:AETaskRollup ID="Connected" runat="server" Title="Connected" CacheDuration="0" NbrItems="0"
       Template="Title;Status;DueDate;AssignedTo" SortBy="Title" PropertyFilter="AssignedTo LIKE '%{filter}%'" />
-  </form>
-</body>
-</html>
+</asp:Content>

@@ -7,11 +7,12 @@ namespace System.Web.UI.WebControls.WebParts
 {
     /// <summary>
     /// Mono build only: stands between the part and Mono's WebPart (the part names this type) to
-    /// mend three gaps of Mono's System.Web that the part's real host doesn't have:
+    /// mend four gaps of Mono's System.Web that the part's real host doesn't have:
     /// WebPart.Direction throws NotImplementedException, which every Panel render reads;
     /// Part.Controls returns a second, private collection, so children added by
-    /// CreateChildControls are never rendered and get no events; and WebPart has no virtual
-    /// CreateEditorParts for the part to override.
+    /// CreateChildControls are never rendered and get no events; WebPart has no virtual
+    /// CreateEditorParts for the part to override; and SetPersonalizationDirty throws
+    /// NotImplementedException (Mono has no personalization), so it goes to the page's manager.
     /// </summary>
     public class WebPart : SysWeb::System.Web.UI.WebControls.WebParts.WebPart
     {
@@ -31,6 +32,11 @@ namespace System.Web.UI.WebControls.WebParts
         public virtual EditorPartCollection CreateEditorParts()
         {
             return new EditorPartCollection();
+        }
+
+        protected new void SetPersonalizationDirty()
+        {
+            WebPartManager.GetCurrentWebPartManager(Page).SetPersonalizationDirty(this);
         }
 
         /// <summary>Control.Controls called non-virtually: the collection Control renders and walks.</summary>

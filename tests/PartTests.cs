@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -67,18 +69,36 @@ namespace AETaskRollup.Tests
             Assert.Contains("function printTasks" + link.Groups[1].Value + "(wpid)", page);
         }
 
-        [Fact]
-        public void LicenceEvaluationExpiryAndKeys()
+        /// <summary>Moves the install date that the page's manager stored for the part the given days back.</summary>
+        void MoveStoredInstallDate(int days)
         {
-            Assert.Equal(5, TestSite.Titles(site.Get("/licence.aspx?days=29")).Count);
-            var expired = site.Get("/licence.aspx?days=31").Text;
+            string store = Path.Combine(site.Folder, "App_Data", "personalization.xml");
+            string text = File.ReadAllText(store);
+            Match date = Regex.Match(text, "<Part Page=\"~/licence.aspx\" ID=\"wp\">\\s*<Property Name=\"InstallDate\">([^<]*)<");
+            Assert.True(date.Success);
+            DateTime moved = DateTime.Parse(date.Groups[1].Value, CultureInfo.InvariantCulture).AddDays(-days);
+            File.WriteAllText(store, text.Replace(date.Value, date.Value.Replace(date.Groups[1].Value, moved.ToString(CultureInfo.InvariantCulture))));
+        }
+
+        [Fact]
+        public void LicenceEvaluationStartsOnFirstViewExpiresAndKeys()
+        {
+            // the first view starts the evaluation and the page's manager stores its install date
+            Assert.Equal(5, TestSite.Titles(site.Get("/licence.aspx")).Count);
+            string stored = File.ReadAllText(Path.Combine(site.Folder, "App_Data", "personalization.xml"));
+            Assert.Contains("<Property Name=\"InstallDate\">" + DateTime.Now.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), stored);
+            // later views count from the stored date
+            MoveStoredInstallDate(29);
+            Assert.Equal(5, TestSite.Titles(site.Get("/licence.aspx")).Count);
+            MoveStoredInstallDate(2);
+            var expired = site.Get("/licence.aspx").Text;
             Assert.Contains("30 day Evaluation period has expired!", expired);
             Assert.Contains("Evaluation Version", expired);
-            Assert.Empty(TestSite.Titles(site.Get("/licence.aspx?days=31")));
-            var invalid = site.Get("/licence.aspx?days=1&key=AETR-9-1-2-3-4");
+            Assert.Empty(TestSite.Titles(site.Get("/licence.aspx")));
+            var invalid = site.Get("/licence.aspx?key=AETR-9-1-2-3-4");
             Assert.Contains("Invalid License Key", invalid.Text);
             Assert.Empty(TestSite.Titles(invalid));
-            Assert.Contains("License Key Error", site.Get("/licence.aspx?days=1&key=AETR-2-x").Text);
+            Assert.Contains("License Key Error", site.Get("/licence.aspx?key=AETR-2-x").Text);
         }
 
         [Fact]

@@ -17,16 +17,19 @@ namespace AETaskRollup.Tests
     public class TestSite
     {
         public readonly AppHost Host;
+        public readonly string Folder;
 
         public TestSite()
         {
-            string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site");
+            string dir = Folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site");
             Directory.CreateDirectory(Path.Combine(dir, "bin"));
             foreach (string dll in new[] { "AETaskRollup.dll", "Microsoft.SharePoint.dll", "WebServer.exe" })
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dll), Path.Combine(dir, "bin", dll), true);
             string xml = File.ReadAllText(Path.Combine(dir, "App_Data", "site.template.xml"));
             xml = Regex.Replace(xml, @"\{today([+-]\d+)?\}", m => DateTime.Today.AddDays(m.Groups[1].Success ? int.Parse(m.Groups[1].Value) : 0).ToString("yyyy-MM-dd HH:mm:ss"));
             File.WriteAllText(Path.Combine(dir, "App_Data", "site.xml"), xml);
+            // no part has been viewed yet: no personalization is stored
+            File.Delete(Path.Combine(dir, "App_Data", "personalization.xml"));
             Host = AppHost.Create(dir);
         }
 
