@@ -150,6 +150,7 @@ namespace AETaskRollupWebpart
                     if (ts.Days > 30)
                     {
                         this.LicenseStatus = "30 day Evaluation period has expired!";
+                        AETaskRollup.licenseInfo = "";
                     }
                     else
                     {

@@ -89,10 +89,13 @@ namespace AETaskRollup.Tests
             Assert.Contains("<Property Name=\"InstallDate\">" + DateTime.Now.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), stored);
             // later views count from the stored date
             MoveStoredInstallDate(29);
-            Assert.Equal(5, TestSite.Titles(site.Get("/licence.aspx")).Count);
+            var page = site.Get("/licence.aspx");
+            Assert.Equal(5, TestSite.Titles(page).Count);
+            Assert.Contains("30 day Evaluation period: 1 days left", page.Text);
             MoveStoredInstallDate(2);
             var expired = site.Get("/licence.aspx").Text;
             Assert.Contains("30 day Evaluation period has expired!", expired);
+            Assert.DoesNotContain("days left", expired);
             Assert.Contains("Evaluation Version", expired);
             Assert.Empty(TestSite.Titles(site.Get("/licence.aspx")));
             var invalid = site.Get("/licence.aspx?key=AETR-9-1-2-3-4");
