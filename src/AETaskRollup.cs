@@ -63,8 +63,8 @@ namespace AETaskRollupWebpart
 
                         if (!string.IsNullOrEmpty(s) && s != "&nbsp;")
                         {
-                            // decode HTML entitiles
-                            if (s.Contains("&lt;"))
+                            // decode the links that the rollup built for these columns (their texts are encoded in them)
+                            if (s.Contains("&lt;") && (columns[i] == "Title" || columns[i] == "ListId" || columns[i] == "Site" || columns[i] == "AddNewItem"))
                             {
                                 s = s.Replace("&lt;", "<");
                                 s = s.Replace("&gt;", ">");
@@ -191,7 +191,7 @@ namespace AETaskRollupWebpart
                                         stImage = "/_layouts/images/AETaskRollupWebpart/" + stImage;
                                     else
                                         stImage = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "AETaskRollupWebpart." + stImage);
-                                    e.Row.Cells[k].Text = "<img src='" + stImage + "' border=0 title='" + st2 + "'>";
+                                    e.Row.Cells[k].Text = "<img src='" + stImage + "' border=0 title='" + HttpUtility.HtmlEncode(st2) + "'>";
                                 }
                             }
                             // display DueDate if in the past in red
@@ -366,7 +366,7 @@ namespace AETaskRollupWebpart
                                     else
                                     {
                                         if (popup)
-                                            e.Row.Cells[k].Text = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + s + "', title:'Details'})}tdql1();\" href=\"#\">" + sl + "</a>";
+                                            e.Row.Cells[k].Text = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlDecode(s)) + "', title:'Details'})}tdql1();\" href=\"#\">" + sl + "</a>";
                                         else
                                             e.Row.Cells[k].Text = "<a href='" + s + "'>" + sl + "</a>";
                                     }

@@ -41,6 +41,14 @@ namespace AETaskRollup.Tests
         }
 
         [Fact]
+        public void ContributorMarkupStaysTextAndPopupLinksKeepTheirQuotes()
+        {
+            string page = site.Get("/popup.aspx").Text;
+            Assert.Contains("<td>&lt;b&gt;bold&lt;/b&gt;</td>", Row(page, "Alpha"));
+            Assert.Contains("showModalDialog({url:'http://example.test/c\\u0027x', title:'Details'})}tdql1();\" href=\"#\"> Charlie page</a>", Row(page, "Charlie"));
+        }
+
+        [Fact]
         public void VerboseDatesAndDateFormats()
         {
             string page = site.Get("/verbose.aspx").Text;
