@@ -28,6 +28,7 @@ namespace AETaskRollupWebpart
      {
       string key = "AETR" + webPart.ID;
       if (webPart.isTile) key += HttpContext.Current.Request.QueryString["tile"];
+      if (webPart.checkAccess) key += "|" + HttpContext.Current.User.Identity.Name;
       int cacheDuration = webPart._CacheDuration;
       string cConfig=ConfigurationSettings.AppSettings["AETR_CacheDuration"];
       if (!string.IsNullOrEmpty(cConfig)) cacheDuration = int.Parse(cConfig);
@@ -624,7 +625,7 @@ namespace AETaskRollupWebpart
 
        if (cacheDuration > 0)
        {
-        System.Web.HttpContext.Current.Cache.Insert(key, dt, null, DateTime.Now.AddMinutes(cacheDuration), TimeSpan.Zero);
+        System.Web.HttpContext.Current.Cache.Insert(key, dt.Copy(), null, DateTime.Now.AddMinutes(cacheDuration), TimeSpan.Zero);
         if (!string.IsNullOrEmpty(webPart.totalColumns))
         System.Web.HttpContext.Current.Cache.Insert(key+"Sum", webPart.ColSumValue, null, DateTime.Now.AddMinutes(cacheDuration), TimeSpan.Zero);
         if (webPart.trace) webPart.DebugLog += "<li>Data added to cache..";
@@ -633,7 +634,7 @@ namespace AETaskRollupWebpart
       else
       {
        if (webPart.trace) webPart.DebugLog += "<li>fetching Data from cache  using " + key; 
-       dt = (DataTable)System.Web.HttpContext.Current.Cache[key];
+       dt = ((DataTable)System.Web.HttpContext.Current.Cache[key]).Copy();
        if (!string.IsNullOrEmpty(webPart.totalColumns))
        webPart.ColSumValue = (ArrayList)System.Web.HttpContext.Current.Cache[key+"Sum"];
        if (webPart.trace) webPart.DebugLog += "<li>fetched Data from cache";

@@ -158,6 +158,24 @@ namespace AETaskRollup.Tests
         }
 
         [Fact]
+        public void CachedRowsAreTrimmedForEachUser()
+        {
+            string xml = Path.Combine(site.Folder, "App_Data", "site.xml");
+            string annSite = File.ReadAllText(xml);
+            Assert.DoesNotContain("Echo", TestSite.Titles(site.Get("/cached.aspx")));
+            try
+            {
+                // Echo is Ben's to read: he sees it while Ann's rows are cached
+                File.WriteAllText(xml, annSite.Replace("CurrentUser=\"Ann Lee\" CurrentLogin=\"corp\\ann\"", "CurrentUser=\"Ben Ross\" CurrentLogin=\"corp\\ben\""));
+                Assert.Contains("Echo", TestSite.Titles(site.Get("/cached.aspx")));
+            }
+            finally
+            {
+                File.WriteAllText(xml, annSite);
+            }
+        }
+
+        [Fact]
         public void OptionsAndTrace()
         {
             string page = site.Get("/cached.aspx?aetrace=1").Text;
