@@ -1078,8 +1078,8 @@ namespace AETaskRollupWebpart
             webPart.statusTotals[k]=dataView.Count;
 
          }
-         if (!string.IsNullOrEmpty(rowFilter)) rowFilter = "(" + rowFilter + ") AND (" + lastFilter + ")";
-         else rowFilter = lastFilter;
+         if (!string.IsNullOrEmpty(rowFilter) && !string.IsNullOrEmpty(lastFilter)) rowFilter = "(" + rowFilter + ") AND (" + lastFilter + ")";
+         else if (string.IsNullOrEmpty(rowFilter)) rowFilter = lastFilter;
         }
         else if (!string.IsNullOrEmpty(propertyFilter))
         {

@@ -84,5 +84,13 @@ namespace AETaskRollup.Tests
             page = site.Post("/kpi.aspx", page, "", "");
             Assert.Equal(new[] { "Bravo", "Delta" }, TestSite.Titles(page));
         }
+
+        [Fact]
+        public void SearchFilterAloneWhenNoKpiTileIsChosen()
+        {
+            var page = site.Get("/kpisearch.aspx");
+            Assert.DoesNotContain("Error", page.Text);
+            Assert.Equal(new[] { "Bravo", "Foxtrot" }, TestSite.Titles(page));
+        }
     }
 }
