@@ -923,6 +923,7 @@ namespace AETaskRollupWebpart
         if(webPart.trace)webPart.DebugLog+="<li>Filter added="+sf;
         if (rowFilter != "") rowFilter = rowFilter + " " + webPart.sOperat[i] + " ";
         if (fopera == " LIKE '%{f}%'" || fopera == "'{f}'") val = val.Replace("'", "''");
+        if (fopera == " LIKE '%{f}%'") val = System.Text.RegularExpressions.Regex.Replace(val, @"[\[\]*%]", "[$0]");
         rowFilter = rowFilter + sf.Replace("{f}", val);
         }
         }

@@ -32,6 +32,15 @@ namespace AETaskRollup.Tests
         }
 
         [Fact]
+        public void WildcardsAndBracketsTypedInASearchBoxAreText()
+        {
+            var page = site.Post("/search.aspx", site.Get("/search.aspx"), "", "", new Dictionary<string, string>
+                { { "wp$AETRwptbox0", "a*[b" }, { "wp$AETRwpcombo2", "" }, { "wp$AETRFilterButton", " Search " } });
+            Assert.DoesNotContain("Error", page.Text);
+            Assert.Contains("Nbr. of Tasks found: 0", page.Text);
+        }
+
+        [Fact]
         public void ResetScriptIsServedAsWebResource()
         {
             var page = site.Get("/search.aspx");
