@@ -339,6 +339,8 @@ namespace AETaskRollupWebpart
                         for (var i=0; i<numRows; ++i) {
                           if (aeRows[i].title.toLowerCase() == 'expand/collapse') aeRows[i].fireEvent('onclick');
                         }</script>";
+                        if (hasChrome || hasFirefox)
+                            script = script.Replace("aeRows[i].fireEvent('onclick')", "aeRows[i].dispatchEvent(new MouseEvent('click'))");  // 'fireEvent' not supported in Chrome+Firefox
                     }
                     this.Page.ClientScript.RegisterStartupScript(typeof(string), "collapseGroups", script);
                 }
@@ -354,7 +356,10 @@ namespace AETaskRollupWebpart
                             }
                         }
                         else {
-                          document.getElementsByClassName('AETRpager')[0].setAttribute('ishdr','true');
+                            var e = document.getElementsByClassName('AETRpager');
+                            for (var i = 0, len = e.length; i < len; i++) {
+                                e[i].setAttribute('ishdr','true')
+                            }
                         }";
             }
 

@@ -56,6 +56,8 @@ namespace AETaskRollup.Tests
             // the leading group column lines up: the hidden Phase column is the fourth cell
             Assert.Contains("<td>&nbsp;</td><td><a href='/Lists/TasksA/DispForm.aspx?ID=1", page.Text);
             Assert.Contains("rows[i].children[0].innerHTML += ' <span dir=ltr>(' + count + ')</span>'", page.Text);
+            // CollapseGroups: Chrome has no fireEvent, the script clicks the anchors
+            Assert.Contains("if (aeRows[i].title.toLowerCase() == 'expand/collapse') aeRows[i].dispatchEvent(new MouseEvent('click'));", page.Text);
         }
 
         [Fact]
