@@ -677,7 +677,7 @@ namespace AETaskRollupWebpart
                                     {
                                         this.DebugLog += "<li>CurrentUser=" + user.Name + "|" + user.LoginName;
                                     }
-                                    m = user.Name.Replace("'", "''");
+                                    m = user.Name;
                                 }
                             }
                             builder.propertyFilter = "@<Eq><FieldRef Name='AssignedTo' /><Value Type='User'>" + SecurityElement.Escape(m) + "</Value></Eq>";
@@ -704,7 +704,7 @@ namespace AETaskRollupWebpart
                         SPUser user = SPContext.Current.Web.CurrentUser;
                         if (user != null)
                         {
-                            filter = filter.Replace("{username}", user.Name);
+                            filter = filter.Replace("{username}", SecurityElement.Escape(user.Name));
                         }
                     }
                     query_ += "<Where>" + filter + "</Where>";

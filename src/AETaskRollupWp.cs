@@ -1037,7 +1037,7 @@ namespace AETaskRollupWebpart
                if (webPart.trace) webPart.DebugLog += "<li>CurrentUser=" + currentUser.Name + "|" + currentUser.LoginName;
                string cValue5 = currentUser.Name.Replace("'", "''");
                kpf=kpf.Replace("{username}",cValue5);
-               kpf = kpf.Replace("{uid}", currentUser.LoginName);
+               kpf = kpf.Replace("{uid}", currentUser.LoginName.Replace("'", "''"));
               }
               }catch(System.Exception localE){if (webPart.trace) webPart.DebugLog+="User Info Error: " + localE.Message;}
               kpf=kpf.Replace("{today}", "#" + DateTime.Today.ToString("d", CultureInfo.InvariantCulture) + "#");
@@ -1115,7 +1115,7 @@ namespace AETaskRollupWebpart
          if (webPart.trace) webPart.DebugLog += "<li>CurrentUser=" + currentUser.Name + "|" + currentUser.LoginName;
          string cValue5 = currentUser.Name.Replace("'", "''");
          rowFilter2=rowFilter2.Replace("{username}",cValue5);
-         rowFilter2=rowFilter2.Replace("{uid}",currentUser.LoginName);
+         rowFilter2=rowFilter2.Replace("{uid}",currentUser.LoginName.Replace("'", "''"));
          }
         }
         catch(System.Exception localE){if(webPart.trace) webPart.DebugLog+="User Info Error: " + localE.Message;}
@@ -1168,7 +1168,7 @@ namespace AETaskRollupWebpart
         string[] urlParts = curUrl.Split(new char[1] {'/'});
         for (int j = 0; j < urlParts.Length; j++)
         {
-        rowFilter2=rowFilter2.Replace("{url" + j + "}", urlParts[j]);
+        rowFilter2=rowFilter2.Replace("{url" + j + "}", urlParts[j].Replace("'", "''"));
         }
         }
 
@@ -1238,7 +1238,7 @@ namespace AETaskRollupWebpart
                if (webPart.trace) webPart.DebugLog += "<li>CurrentUser=" + currentUser.Name + "|" + currentUser.LoginName;
                string cValue5 = currentUser.Name.Replace("'", "''");
                hlfilter=hlfilter.Replace("{username}",cValue5);
-               hlfilter = hlfilter.Replace("{uid}", currentUser.LoginName);
+               hlfilter = hlfilter.Replace("{uid}", currentUser.LoginName.Replace("'", "''"));
               }
               }catch(System.Exception localE){if(webPart.trace) webPart.DebugLog+="User Info Error: " + localE.Message;}
               hlfilter=hlfilter.Replace("{today}", "#" + DateTime.Today.ToString("d", CultureInfo.InvariantCulture) + "#");
