@@ -251,9 +251,9 @@ namespace AETaskRollupWebpart
                 this.groupBy = this.groupBy.Substring(0, idx);
             }
 
+            RollupBuilder builder = new RollupBuilder();
             try
             {
-                RollupBuilder builder = new RollupBuilder();
                 builder.GroupState = groupState;
 
                 builder.mySite = null;
@@ -736,11 +736,6 @@ namespace AETaskRollupWebpart
 
                 SPSecurity.RunWithElevatedPrivileges(builder.BuildRollup);
                 #endregion
-
-                if (!string.IsNullOrEmpty(builder.taskSite))
-                {
-                    builder.mySite.Dispose();
-                }
             }
             catch (Exception ex)
             {
@@ -748,6 +743,13 @@ namespace AETaskRollupWebpart
                 if (this.trace)
                 {
                     this.DebugLog += "<li>" + ex.StackTrace;
+                }
+            }
+            finally
+            {
+                if (!string.IsNullOrEmpty(builder.taskSite) && builder.mySite != null)
+                {
+                    builder.mySite.Dispose();
                 }
             }
         }

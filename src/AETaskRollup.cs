@@ -325,9 +325,16 @@ namespace AETaskRollupWebpart
                                     }
                                     else
                                         web = SPContext.Current.Site.OpenWeb(new Guid(s3));
-                                    string dform = web.Url + "/" + web.Lists[list].Forms[PAGETYPE.PAGE_DISPLAYFORM].Url;
-                                    if(!rootWeb)
-                                        web.Dispose();
+                                    string dform;
+                                    try
+                                    {
+                                        dform = web.Url + "/" + web.Lists[list].Forms[PAGETYPE.PAGE_DISPLAYFORM].Url;
+                                    }
+                                    finally
+                                    {
+                                        if(!rootWeb)
+                                            web.Dispose();
+                                    }
                                     string wss = @"onclick=""javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + dform + "?ID=" + id + "', title:'Lookup'})}tdql1();\" href='#'>";
                                     e.Row.Cells[k].Text = "<a " + wss + s + "</a>";
                                 }
