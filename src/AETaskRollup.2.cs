@@ -252,7 +252,7 @@ namespace AETaskRollupWebpart
 
       // Date drops the time, so siteNow is midnight of the server's current date.
       siteNow = SPUtility.GetServerNow(SPContext.Current.Web).Date;
-      utcDate = SPContext.Current.Web.RegionalSettings.TimeZone.UTCToLocalTime(siteNow);
+      utcDate = SPContext.Current.Web.RegionalSettings.TimeZone.LocalTimeToUTC(siteNow);
       if (trace)
       {
         DebugLog += "<li>Site Date=" + SPUtility.GetServerNow(SPContext.Current.Web);

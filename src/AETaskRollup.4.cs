@@ -148,7 +148,7 @@ namespace AETaskRollupWebpart
                 this.RenderChildren(writer);
 
                 /* support printing for Chrome/Firefox */
-                string userAgent = HttpContext.Current.Request.UserAgent.ToLower(); // Do NOT use BrowserCapabilities.
+                string userAgent = (HttpContext.Current.Request.UserAgent ?? "").ToLower(); // Do NOT use BrowserCapabilities.
                 string overRide = HttpContext.Current.Request.QueryString["useragent"];
                 if (!string.IsNullOrEmpty(overRide))
                     userAgent = overRide.ToLower(); // ?useragent=Chrome/xx

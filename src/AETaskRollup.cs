@@ -104,6 +104,8 @@ namespace AETaskRollupWebpart
                                         // it can happen that percent is a blank instead of 0%
                                         s = s.Substring(0, s.Length - 1);
                                         s = s.Trim();
+                                        if (s == "")
+                                            s = "0";
                                         int i2 = Convert.ToInt32(s, CultureInfo.InvariantCulture);
                                         if (trace)
                                             DebugLog += "|" + s + "=" + i2;

@@ -1330,7 +1330,7 @@ namespace AETaskRollupWebpart
         }
         webPart.Context.Response.ClearContent();
         webPart.Context.Response.ClearHeaders();
-        webPart.Context.Response.ContentType = "plain/text";
+        webPart.Context.Response.ContentType = "text/plain";
         webPart.Context.Response.AddHeader("content-disposition", "attachment;filename=Export_" + webPart.Title + "." + exportFormat);
         if (webPart.csvSep.EndsWith("/unicode")) 
         {

@@ -150,9 +150,9 @@ namespace Microsoft.SharePoint
 
     public sealed class SPTimeZone
     {
-        public DateTime UTCToLocalTime(DateTime date)
+        public DateTime LocalTimeToUTC(DateTime date)
         {
-            return TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(date, DateTimeKind.Unspecified), TimeZoneInfo.Local);
+            return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(date, DateTimeKind.Unspecified), TimeZoneInfo.Local);
         }
     }
 
