@@ -280,32 +280,32 @@ namespace AETaskRollupWebpart
                     maxll = " MaxListLimit=\"" + this.maxListLimit + "\"";
                 }
 
-                string slist = "107";
+                string serverTemplate = "107";
                 switch (this._ListType)
                 {
                     case ListTypes.Tasks:
-                        slist = "107";
+                        serverTemplate = "107";
                         break;
                     case ListTypes.Issues:
-                        slist = "1100";
+                        serverTemplate = "1100";
                         break;
                     case ListTypes.Gantt:
-                        slist = "150";
+                        serverTemplate = "150";
                         break;
                     case ListTypes.Custom:
-                        slist = "100";
+                        serverTemplate = "100";
                         break;
                     case ListTypes.Timeline:
-                        slist = "171";
+                        serverTemplate = "171";
                         break;
                 }
 
                 if (this.isTile)
                 {
-                    slist = "171";
+                    serverTemplate = "171";
                     if (HttpContext.Current.Request.QueryString["listtype"] != null)
                     {
-                        slist = HttpContext.Current.Request.QueryString["listtype"];
+                        serverTemplate = HttpContext.Current.Request.QueryString["listtype"];
                     }
                 }
 
@@ -317,13 +317,13 @@ namespace AETaskRollupWebpart
                 if (includeLists.Contains("/id="))
                 {
                     int ix = includeLists.IndexOf("/id=");
-                    slist = includeLists.Substring(ix + 4);
+                    serverTemplate = includeLists.Substring(ix + 4);
                     includeLists = includeLists.Substring(0, ix);
                 }
 
                 if (this.trace)
                 {
-                    this.DebugLog += "<li>List ID=" + slist;
+                    this.DebugLog += "<li>List ID=" + serverTemplate;
                 }
 
                 builder.hasIncludes = !string.IsNullOrEmpty(includeLists);
@@ -341,9 +341,9 @@ namespace AETaskRollupWebpart
                             {
                                 using (SPSite s = new SPSite(u[i]))
                                 {
-                                    using (SPWeb renWeb = s.OpenWeb())
+                                    using (SPWeb listWeb = s.OpenWeb())
                                     {
-                                        SPList eList = renWeb.GetList(u[i]);
+                                        SPList eList = listWeb.GetList(u[i]);
                                         if (i > 0)
                                         {
                                             includeLists += ";";
@@ -384,7 +384,7 @@ namespace AETaskRollupWebpart
                         includeLists = includeLists.Replace("{site}", SPContext.Current.Web.ServerRelativeUrl.Substring(1) + "/");
                     }
 
-                    builder.query.Lists = "<Lists ServerTemplate=\"" + SecurityElement.Escape(slist) + "\"" + maxll + "/>";
+                    builder.query.Lists = "<Lists ServerTemplate=\"" + SecurityElement.Escape(serverTemplate) + "\"" + maxll + "/>";
                 }
 
                 if (this.trace)
@@ -414,7 +414,7 @@ namespace AETaskRollupWebpart
                             }
                         }
                     }
-                    if (slist == "101")
+                    if (serverTemplate == "101")
                     {
                         builder.query.ViewFields += "<FieldRef Name='ContentTypeId' />";
                         builder.query.ViewFields += "<FieldRef Name='ContentType' />";
@@ -466,8 +466,8 @@ namespace AETaskRollupWebpart
                 builder.customUserColumn = "";
                 for (int i = 0; i < this.columns.Length; i++)
                 {
-                    bool DT = this.columns[i].StartsWith("#");
-                    if (this.columns[i].StartsWith("*") || DT)
+                    bool isDateColumn = this.columns[i].StartsWith("#");
+                    if (this.columns[i].StartsWith("*") || isDateColumn)
                     {
                         if (this.headers[i].StartsWith("*") || this.headers[i].StartsWith("#"))
                         {
@@ -481,7 +481,7 @@ namespace AETaskRollupWebpart
                             builder.query.ViewFields += "<FieldRef Name='" + this.columns[i] + "' Type='User' Nullable='TRUE' />";
                             builder.customUserColumn = this.columns[i];
                         }
-                        else if (DT)
+                        else if (isDateColumn)
                         {
                             this.dateColumns.Add(this.columns[i]);
                             builder.query.ViewFields += "<FieldRef Name='" + this.columns[i] + "' Type='Date' />";
@@ -580,7 +580,7 @@ namespace AETaskRollupWebpart
                     }
                 }
 
-                string query_ = "";
+                string caml = "";
 
                 #region Sort Expression
 
@@ -614,13 +614,13 @@ namespace AETaskRollupWebpart
                         {
                             asc = "FALSE";
                         }
-                        query_ += "<OrderBy>";
+                        caml += "<OrderBy>";
                         if (!string.IsNullOrEmpty(this.groupBy) && !this.sortByListId && !this.sortByWebId)
                         {
-                            query_ += "<FieldRef Name=\"" + this.groupBy + "\" Ascending='TRUE' />";
+                            caml += "<FieldRef Name=\"" + this.groupBy + "\" Ascending='TRUE' />";
                         }
-                        query_ += "<FieldRef Name=\"" + this.sortExp.Replace(" ", "_x0020_") + "\" Ascending=\"" + asc + "\"/>";
-                        query_ += "</OrderBy>";
+                        caml += "<FieldRef Name=\"" + this.sortExp.Replace(" ", "_x0020_") + "\" Ascending=\"" + asc + "\"/>";
+                        caml += "</OrderBy>";
                     }
                 }
                 else if (!string.IsNullOrEmpty(resultOrder))
@@ -629,7 +629,7 @@ namespace AETaskRollupWebpart
                     {
                         this.DebugLog += "<li>SortBy=" + resultOrder;
                     }
-                    query_ += "<OrderBy>";
+                    caml += "<OrderBy>";
                     string[] cols = resultOrder.Split(new Char[] { ',', ';' });
                     for (int x = 0; x < cols.Length; x++)
                     {
@@ -639,9 +639,9 @@ namespace AETaskRollupWebpart
                             cols[x] = cols[x].Replace("/desc", "");
                             asc = "FALSE";
                         }
-                        query_ += "<FieldRef Name='" + SecurityElement.Escape(cols[x].Trim()) + "' Ascending='" + asc + "' />";
+                        caml += "<FieldRef Name='" + SecurityElement.Escape(cols[x].Trim()) + "' Ascending='" + asc + "' />";
                     }
-                    query_ += "</OrderBy>";
+                    caml += "</OrderBy>";
                 }
 
                 #endregion
@@ -707,15 +707,15 @@ namespace AETaskRollupWebpart
                             filter = filter.Replace("{username}", SecurityElement.Escape(user.Name));
                         }
                     }
-                    query_ += "<Where>" + filter + "</Where>";
+                    caml += "<Where>" + filter + "</Where>";
                 }
 
                 #endregion
 
-                builder.query.Query = query_;
+                builder.query.Query = caml;
                 if (this.trace)
                 {
-                    this.DebugLog += "<li>CAML=" + query_.Replace("<", "[").Replace(">", "]");
+                    this.DebugLog += "<li>CAML=" + caml.Replace("<", "[").Replace(">", "]");
                 }
                 #endregion
 
@@ -730,7 +730,7 @@ namespace AETaskRollupWebpart
                 }
 
                 #region GetResults
-                builder.Libra = new ArrayList();
+                builder.rowListNames = new ArrayList();
 
                 builder.count = 0;
 

@@ -377,10 +377,10 @@ namespace AETaskRollupWebpart
                 writer.Write("</script>\n");
             }
 
-            int ss = 10;
+            int footerMargin = 10;
             if (isTile)
-                ss = 4;
-            cssStyle = ".AETRfooter {margin:" + ss + "px 0 0 0 !important;border-top:1px solid silver} " + cssStyle;
+                footerMargin = 4;
+            cssStyle = ".AETRfooter {margin:" + footerMargin + "px 0 0 0 !important;border-top:1px solid silver} " + cssStyle;
             writer.Write("<style>" + cssStyle + "</style>");
 
             if (isSPFx)

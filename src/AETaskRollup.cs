@@ -262,8 +262,8 @@ namespace AETaskRollupWebpart
                             else if (columns[i] == "ListId" && isTile)
                             {
                                 string s1 = "<i style='font-size:17px;color' class='ms-Icon ms-Icon--CheckList'></i>";
-                                int ili = s.IndexOf(">");
-                                s = s.Substring(0, ili) + " target=_parent>" + s1 + "</a>";
+                                int tagEnd = s.IndexOf(">");
+                                s = s.Substring(0, tagEnd) + " target=_parent>" + s1 + "</a>";
                                 e.Row.Cells[k].Text = s;
                             }
                             else if (columns[i] == "FileRef")
@@ -337,8 +337,8 @@ namespace AETaskRollupWebpart
                                         if(!rootWeb)
                                             web.Dispose();
                                     }
-                                    string wss = @"onclick=""javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + dform + "?ID=" + id + "', title:'Lookup'})}tdql1();\" href='#'>";
-                                    e.Row.Cells[k].Text = "<a " + wss + s + "</a>";
+                                    string linkAttributes = @"onclick=""javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + dform + "?ID=" + id + "', title:'Lookup'})}tdql1();\" href='#'>";
+                                    e.Row.Cells[k].Text = "<a " + linkAttributes + s + "</a>";
                                 }
                                 else
                                     e.Row.Cells[k].Text = "";

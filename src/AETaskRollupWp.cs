@@ -137,9 +137,9 @@ namespace AETaskRollupWebpart
           string parentUrl = myList.ParentWebUrl;
           bool skipList = false;
           int dupCount = 0;
-          for (int k = 0; k < Libra.Count; k++)
+          for (int k = 0; k < rowListNames.Count; k++)
           {
-           if (parentUrl + "/" + myList.Title == (string)Libra[k])
+           if (parentUrl + "/" + myList.Title == (string)rowListNames[k])
            {
             dupCount++;
             if (dupCount >= webPart.nbrItemsPerList)
@@ -237,7 +237,7 @@ namespace AETaskRollupWebpart
           if (webPart.trace) webPart.DebugLog += "|including..";
            string parentWebUrl = myList.ParentWebUrl;
            if (parentWebUrl == "/") parentWebUrl = "";
-           Libra.Add(parentUrl + "/" + myList.Title);
+           rowListNames.Add(parentUrl + "/" + myList.Title);
            if (!string.IsNullOrEmpty(taskSite))
            {
             if (parentWebUrl == "") parentWebUrl = taskSite;
@@ -279,9 +279,9 @@ namespace AETaskRollupWebpart
            ArrayList expandedUsers = new ArrayList();
            foreach (DataColumn col in row.Row.Table.Columns)
            {
-            int featInd = System.Array.IndexOf(webPart.columns, col.Caption);
-            bool userAsSingle = featInd >= 0 && webPart.formats[featInd].StartsWith("/user");
-            bool isIconFeature = featInd >= 0 && webPart.formats[featInd].ToLower() == "/icon";
+            int columnIndex = System.Array.IndexOf(webPart.columns, col.Caption);
+            bool userAsSingle = columnIndex >= 0 && webPart.formats[columnIndex].StartsWith("/user");
+            bool isIconFormat = columnIndex >= 0 && webPart.formats[columnIndex].ToLower() == "/icon";
             if (webPart.trace && count == 0) 
             {
             webPart.DebugLog+="<li>column="+col.Caption + "|"+ col.DataType;
@@ -334,7 +334,7 @@ namespace AETaskRollupWebpart
              else
              {
              string siteTitle = HttpUtility.HtmlEncode(myList.ParentWeb.Title);
-             if (isIconFeature)
+             if (isIconFormat)
              {
              string iconUrl = myList.ParentWeb.SiteLogoUrl;
              if (!string.IsNullOrEmpty(iconUrl ))
@@ -356,25 +356,25 @@ namespace AETaskRollupWebpart
              if (showEditForm) dispUrl += myList.Forms[PAGETYPE.PAGE_EDITFORM].Url + "?ID=" + myID;
              else dispUrl += myList.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url + "?ID=" + myID;
               if(!dispUrl.StartsWith("http"))                          dispUrl=dispUrl.Replace("//","/");
-              string elip = "";
+              string linkStart = "";
               if (webPart.isSPFx)
               {
               string oDialog = "";
 		      if (showEditForm)	oDialog = "openItem2('" + dispUrl + "&Source="+referrerUrl+"');";
                       else      oDialog = "openItem('" + myWeb.Url + "/_layouts/15/AEDetailView.aspx?url=" + myWeb.Url +"/Lists/" +  myList.RootFolder.Name + "&itemid=" + myID + "&IsDlg=1&IsSPFx=1&ifr=" + webPart.ifr + "&Source=" + myWeb.Url + referrerUrl + "&hh=0');";
-                       elip = "<a href='#' onclick=\"" + oDialog + "\">";
+                       linkStart = "<a href='#' onclick=\"" + oDialog + "\">";
               }
               else if (webPart.SP2010 && webPart.openInDialog)
               {
-               string curl = "#";
-               if(webPart.useDialogUrl) curl=dispUrl;
-               if(webPart.isTile) elip = "<a style='cursor:pointer' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + dispUrl +"&Source="+pageUrl + "', title:'Details', dialogReturnValueCallback:function(dialogResult){SP.UI.ModalDialog.RefreshPage(dialogResult)}})}tdql1();\">" ;
-               else elip = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + dispUrl + "&Source="+pageUrl+ "', title:'Details', dialogReturnValueCallback:function(dialogResult){SP.UI.ModalDialog.RefreshPage(dialogResult)}})}tdql1();\" href='" + curl + "'>";
+               string dialogHref = "#";
+               if(webPart.useDialogUrl) dialogHref=dispUrl;
+               if(webPart.isTile) linkStart = "<a style='cursor:pointer' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + dispUrl +"&Source="+pageUrl + "', title:'Details', dialogReturnValueCallback:function(dialogResult){SP.UI.ModalDialog.RefreshPage(dialogResult)}})}tdql1();\">" ;
+               else linkStart = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + dispUrl + "&Source="+pageUrl+ "', title:'Details', dialogReturnValueCallback:function(dialogResult){SP.UI.ModalDialog.RefreshPage(dialogResult)}})}tdql1();\" href='" + dialogHref + "'>";
               }
-              else if (webPart.openInNewTab) elip = "<a href='" + dispUrl + "&Source=" + pageUrl + "' target=_blank>";
-              else elip = "<a href='" + dispUrl + "&Source=" + pageUrl + "'>";
+              else if (webPart.openInNewTab) linkStart = "<a href='" + dispUrl + "&Source=" + pageUrl + "' target=_blank>";
+              else linkStart = "<a href='" + dispUrl + "&Source=" + pageUrl + "'>";
               row[col.Caption+"2"] = row["Title"].ToString();
-              row[col.Caption] = elip + HttpUtility.HtmlEncode(row["Title"].ToString()) + "</a>";
+              row[col.Caption] = linkStart + HttpUtility.HtmlEncode(row["Title"].ToString()) + "</a>";
            if (webPart.kpiFilterSelected >= 0)
            {
             row[col.Caption]="<div style='float:left;width:12px;height:12px;margin-top:3px;border-radius:50%;margin-right:8px;background:"
@@ -387,7 +387,7 @@ namespace AETaskRollupWebpart
               string myID = row["ID"].ToString();
               string newUrl = parentUrl + "/" + myList.Forms[PAGETYPE.PAGE_NEWFORM].Url;
               if (!newUrl.StartsWith("http")) newUrl = newUrl.Replace("//", "/");
-              string elip = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + newUrl+"', title:'"+
+              string linkStart = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + newUrl+"', title:'"+
                         webPart.addNewItemTooltip + "', dialogReturnValueCallback:RefreshCallback})}tdql1();\" href=\"#\">";
                string newTabTitle = webPart.addNewItem;
                if (newTabTitle.EndsWith (".jpg")
@@ -395,7 +395,7 @@ namespace AETaskRollupWebpart
                 || newTabTitle.EndsWith (".png"))
                          newTabTitle="<img src='" + webPart.addNewItem + "' border=0 title='"
                                      + webPart.addNewItemTooltip +"..'>";
-              row[col.Caption] = elip + newTabTitle + "</a>";
+              row[col.Caption] = linkStart + newTabTitle + "</a>";
             }
             else if (col.Caption == "Author" || col.Caption == "AssignedTo" ||
                  col.Caption == "Editor" || userAsSingle)
@@ -404,11 +404,11 @@ namespace AETaskRollupWebpart
              {
             if (!string.IsNullOrEmpty(row[col.Caption].ToString()))
             {
-            string ecol = row[col.Caption].ToString();
-            if (webPart.trace && col.Caption=="AssignedTo") webPart.DebugLog += ecol;
-            string[] s2=ecol.Split(';');
-            string eval =s2[1].Substring(1);
-            row[col.Caption] =eval;
+            string userValue = row[col.Caption].ToString();
+            if (webPart.trace && col.Caption=="AssignedTo") webPart.DebugLog += userValue;
+            string[] s2=userValue.Split(';');
+            string userName =s2[1].Substring(1);
+            row[col.Caption] =userName;
             }
             else if (col.Caption == "AssignedTo" || userAsSingle)
             {
@@ -419,9 +419,9 @@ namespace AETaskRollupWebpart
              SPListItem myItem = myList.GetItemById(ID);
              if (myItem[col.Caption] != null)
              {
-             string ecol = myItem[col.Caption].ToString();
-              if (webPart.trace) webPart.DebugLog += ":" + ecol;
-             SPFieldUserValueCollection multiUsers = new SPFieldUserValueCollection(myItem.Web, ecol);
+             string userValue = myItem[col.Caption].ToString();
+              if (webPart.trace) webPart.DebugLog += ":" + userValue;
+             SPFieldUserValueCollection multiUsers = new SPFieldUserValueCollection(myItem.Web, userValue);
              int userIndex = 0;
              string sep = ", ";
              if (webPart.hasAssignedToCombo) sep = "¬ ";
@@ -467,10 +467,10 @@ namespace AETaskRollupWebpart
              {
              if (!string.IsNullOrEmpty(row[col.Caption].ToString()))
              {
-              string xc2 = row[col.Caption].ToString();
-              int p = xc2.IndexOf(";#");
-              if (p > 0) xc2 = xc2.Substring(p + 2);
-              DateTime dt1 = DateTime.Parse(xc2);
+              string dateText = row[col.Caption].ToString();
+              int p = dateText.IndexOf(";#");
+              if (p > 0) dateText = dateText.Substring(p + 2);
+              DateTime dt1 = DateTime.Parse(dateText);
               int j2=System.Array.IndexOf(webPart.columns, col.Caption+"2");
               if (j2 >= 0 && webPart.formats[j2].StartsWith("/d"))
               {
@@ -535,17 +535,17 @@ namespace AETaskRollupWebpart
             // Apply Column Format
                 try
                  {
-                 if (featInd >= 0 && webPart.formats[featInd].StartsWith("/"))
+                 if (columnIndex >= 0 && webPart.formats[columnIndex].StartsWith("/"))
                  {
-                 if (webPart.trace) webPart.DebugLog += "<li>Format for " + col.Caption + "=" + featInd + "|" + webPart.formats[featInd];
-                 string type = webPart.formats[featInd].Substring(1,1);
-                 string fmt = webPart.formats[featInd].Substring(2);
+                 if (webPart.trace) webPart.DebugLog += "<li>Format for " + col.Caption + "=" + columnIndex + "|" + webPart.formats[columnIndex];
+                 string type = webPart.formats[columnIndex].Substring(1,1);
+                 string fmt = webPart.formats[columnIndex].Substring(2);
                  if (webPart.trace) webPart.DebugLog += "|"+type;
                  string val = row[col.Caption].ToString();
-                 if (webPart.formats[featInd].StartsWith("/lookup:"))
+                 if (webPart.formats[columnIndex].StartsWith("/lookup:"))
                  {
-                 int j2=webPart.formats[featInd].IndexOf("/lookup:");
-                 string lookingFor = webPart.formats[featInd].Substring(j2+8);
+                 int j2=webPart.formats[columnIndex].IndexOf("/lookup:");
+                 string lookingFor = webPart.formats[columnIndex].Substring(j2+8);
                  row[col.Caption] = val+"|" + row["WebId"] + "|" + lookingFor;
                  }
                  else if (type == "d")
@@ -672,15 +672,15 @@ namespace AETaskRollupWebpart
       }
       else
       {
-      string[] sby = webPart.sortByAssignedTo.Split(new char[2] {',',';'});
-      string lsby = "";
-      for (int m = 0; m < sby.Length; m++)
+      string[] sortColumns = webPart.sortByAssignedTo.Split(new char[2] {',',';'});
+      string sortList = "";
+      for (int m = 0; m < sortColumns.Length; m++)
       {
-       if(sby[m].EndsWith("/desc")) sby[m]=sby[m].Replace("/desc", " DESC");
-       if (m > 0) lsby += ",";
-       lsby += sby[m].Trim();
+       if(sortColumns[m].EndsWith("/desc")) sortColumns[m]=sortColumns[m].Replace("/desc", " DESC");
+       if (m > 0) sortList += ",";
+       sortList += sortColumns[m].Trim();
       }
-      dataView.Sort = lsby ;
+      dataView.Sort = sortList ;
       }
      }
      if (webPart.trace) webPart.DebugLog+=dataView.Sort;
@@ -692,7 +692,7 @@ namespace AETaskRollupWebpart
       string emptyCombo = "";
       string eCombo = ConfigurationSettings.AppSettings["AESV_EmptyCombo"];
       if (!string.IsNullOrEmpty(eCombo)) emptyCombo = eCombo;
-      bool mutiChoice = false;
+      bool multiChoice = false;
       bool isMUComboFilter=false;
       for (int k = 0; k < webPart.sFilter.Length; k++)
       {
@@ -727,9 +727,9 @@ namespace AETaskRollupWebpart
           {
           isMUComboFilter = true;
          if (webPart.trace) webPart.DebugLog+="<br>fill MU combo:" + sVal + "|id=" + xrow["ID"].ToString();
-          char[] delmiters= new char[1]{'¬'};
+          char[] delimiters= new char[1]{'¬'};
 
-         foreach (string val2 in sVal.Split(delmiters))
+         foreach (string val2 in sVal.Split(delimiters))
          {
           string sVal2 = val2.Trim();
            if(webPart.trace) webPart.DebugLog+="<br>-"+sVal2;
@@ -741,17 +741,17 @@ namespace AETaskRollupWebpart
           }
           else if (sVal.StartsWith(";#") && sVal.EndsWith(";#"))
           {
-           mutiChoice = true;
+           multiChoice = true;
            sVal=sVal.Replace(";#", "|");
            sVal=sVal.Trim(new char[1]{'|'});
            if (webPart.trace) webPart.DebugLog+="<li>MultichoiceCombo:"+sVal;
-           string[] aMUv=sVal.Split(new char[1]{'|'});
-           for (int k2 = 0; k2 < aMUv.Length; k2++)
+           string[] multiChoiceValues=sVal.Split(new char[1]{'|'});
+           for (int k2 = 0; k2 < multiChoiceValues.Length; k2++)
            {
-             if (!(webPart.comboValues[k] as ArrayList).Contains(aMUv[k2]))
+             if (!(webPart.comboValues[k] as ArrayList).Contains(multiChoiceValues[k2]))
              {
-              if (webPart.trace) webPart.DebugLog+="<br>MultiChoice added to Combo:" + sf + "=" + aMUv[k2];
-              (webPart.comboValues[k] as ArrayList).Add(aMUv[k2]);
+              if (webPart.trace) webPart.DebugLog+="<br>MultiChoice added to Combo:" + sf + "=" + multiChoiceValues[k2];
+              (webPart.comboValues[k] as ArrayList).Add(multiChoiceValues[k2]);
              }
            }
           }
@@ -787,21 +787,21 @@ namespace AETaskRollupWebpart
         webPart.combo[k].DataSource = webPart.comboValues[k] as ArrayList;
         (webPart.comboValues[k] as ArrayList).Sort();
         webPart.combo[k].DataBind();
-        foreach (System.Web.UI.WebControls.ListItem langItem in webPart.combo[k].Items)
+        foreach (System.Web.UI.WebControls.ListItem comboItem in webPart.combo[k].Items)
         {
-         if (langItem.Text.Contains("¦"))
+         if (comboItem.Text.Contains("¦"))
          {
-          string ec=langItem.Text;
-          int p = ec.IndexOf("¦");
-          langItem.Text = ec.Substring(0, p);
-          langItem.Value = ec.Substring(p+1) + ec.Substring(0,p);
+          string itemText=comboItem.Text;
+          int p = itemText.IndexOf("¦");
+          comboItem.Text = itemText.Substring(0, p);
+          comboItem.Value = itemText.Substring(p+1) + itemText.Substring(0,p);
          }
         }
         }
         catch (System.Exception locE)
         {
-        string drError = ConfigurationSettings.AppSettings["AESV_ComboError"];
-        if (!string.IsNullOrEmpty(drError)) { webPart.ErrorLog += "<br>" + drError; }
+        string comboError = ConfigurationSettings.AppSettings["AESV_ComboError"];
+        if (!string.IsNullOrEmpty(comboError)) { webPart.ErrorLog += "<br>" + comboError; }
         else
         {
          webPart.ErrorLog += "<br>Combo Data Bind Error: " + locE.Message;
@@ -817,8 +817,8 @@ namespace AETaskRollupWebpart
        {
         foreach (System.Data.DataRow xrow in dt.Rows)
         {
-         string ec = xrow["AssignedTo"].ToString();
-         xrow["AssignedTo"] = ec.Replace("¬", ",");
+         string assignees = xrow["AssignedTo"].ToString();
+         xrow["AssignedTo"] = assignees.Replace("¬", ",");
         }
 
        }
@@ -829,7 +829,7 @@ namespace AETaskRollupWebpart
         string sf = webPart.sFilter[i];
         if (webPart.trace) webPart.DebugLog += "<li>processing Filter: " + sf;
         string val = "";
-        string fopera = " LIKE '%{f}%'";
+        string valuePattern = " LIKE '%{f}%'";
         bool multichoiceFilter = false;
         bool isStatusFilter = false;
         if (sf.Contains(" "))
@@ -852,7 +852,7 @@ namespace AETaskRollupWebpart
          sf = sf.Substring(1);
          val = webPart.combo[i].SelectedValue;
          if (val == emptyCombo) val = "";
-         if (sf != "AssignedTo" && !mutiChoice) fopera="'{f}'";
+         if (sf != "AssignedTo" && !multiChoice) valuePattern="'{f}'";
          if (sf == "DueDate" || sf == "StartDate")
          {
            if (!string.IsNullOrEmpty(val))
@@ -860,7 +860,7 @@ namespace AETaskRollupWebpart
             sf += "2";
             DateTime dt1=DateTime.Parse(val);
             val = dt1.ToString("d", CultureInfo.InvariantCulture);
-            fopera = "#{f}#";
+            valuePattern = "#{f}#";
            }
          }
          if (sf == "Status" && val == "Not Completed")
@@ -875,13 +875,13 @@ namespace AETaskRollupWebpart
         {
         sf=sf.Substring(1);
         val = webPart.tbox[i].Text;
-        fopera="'{f}'";
+        valuePattern="'{f}'";
         }
         else
         {
          val = webPart.tbox[i].Text;
-         if (dt.Columns[sf].DataType == typeof(System.Decimal)) fopera = "'{f}'";
-         else if (dt.Columns[sf].DataType == typeof(System.DateTime)) fopera = "'{f}'";
+         if (dt.Columns[sf].DataType == typeof(System.Decimal)) valuePattern = "'{f}'";
+         else if (dt.Columns[sf].DataType == typeof(System.DateTime)) valuePattern = "'{f}'";
          else if (sf == "DueDate" || sf == "StartDate")
          {
            if (!string.IsNullOrEmpty(val))
@@ -889,16 +889,16 @@ namespace AETaskRollupWebpart
             sf += "2";
             DateTime dt1=DateTime.Parse(val);
             val = dt1.ToString("d", CultureInfo.InvariantCulture);
-            fopera = "#{f}#";
+            valuePattern = "#{f}#";
            }
 
          }
         }
         if (webPart.sCompar[i].StartsWith("<") || webPart.sCompar[i].StartsWith(">"))
         {
-         if (fopera.StartsWith(" LIKE"))
+         if (valuePattern.StartsWith(" LIKE"))
          {
-         fopera="'{f}'";
+         valuePattern="'{f}'";
          if (sf == "DueDate" || sf == "StartDate" || sf == "Created" || sf == "Modified")
          {
            if (!string.IsNullOrEmpty(val))
@@ -906,24 +906,24 @@ namespace AETaskRollupWebpart
             sf += "2";
             DateTime dt1=DateTime.Parse(val);
             val = dt1.ToString("d", CultureInfo.InvariantCulture);
-            fopera = "#{f}#";
+            valuePattern = "#{f}#";
            }
          }
          }
         }
         if (sf == "Title" || sf == "ListId" || sf == "Site") sf += "2";
-        if (webPart.trace) webPart.DebugLog+="<br>Filter value="+val + "|fopera="+fopera+"|sCompar["+i+"]:"+webPart.sCompar[i]+"|Datatype="+dt.Columns[sf].DataType;
+        if (webPart.trace) webPart.DebugLog+="<br>Filter value="+val + "|fopera="+valuePattern+"|sCompar["+i+"]:"+webPart.sCompar[i]+"|Datatype="+dt.Columns[sf].DataType;
         if (!string.IsNullOrEmpty(val))
         {
-        if (multichoiceFilter && dt.Columns[sf].DataType != typeof(string) && fopera != "#{f}#") fopera="{f}";
+        if (multichoiceFilter && dt.Columns[sf].DataType != typeof(string) && valuePattern != "#{f}#") valuePattern="{f}";
         if (sf.Contains(" ")) sf = "[" + sf + "]";
-        if(fopera==" LIKE '%{f}%'") webPart.sCompar[i]="";
-        sf=sf+webPart.sCompar[i]+fopera ;
-        if (isStatusFilter) sf = "Status<>" + fopera; 
+        if(valuePattern==" LIKE '%{f}%'") webPart.sCompar[i]="";
+        sf=sf+webPart.sCompar[i]+valuePattern ;
+        if (isStatusFilter) sf = "Status<>" + valuePattern; 
         if(webPart.trace)webPart.DebugLog+="<li>Filter added="+sf;
         if (rowFilter != "") rowFilter = rowFilter + " " + webPart.sOperat[i] + " ";
-        if (fopera == " LIKE '%{f}%'" || fopera == "'{f}'") val = val.Replace("'", "''");
-        if (fopera == " LIKE '%{f}%'") val = System.Text.RegularExpressions.Regex.Replace(val, @"[\[\]*%]", "[$0]");
+        if (valuePattern == " LIKE '%{f}%'" || valuePattern == "'{f}'") val = val.Replace("'", "''");
+        if (valuePattern == " LIKE '%{f}%'") val = System.Text.RegularExpressions.Regex.Replace(val, @"[\[\]*%]", "[$0]");
         rowFilter = rowFilter + sf.Replace("{f}", val);
         }
         }
@@ -1084,25 +1084,25 @@ namespace AETaskRollupWebpart
         }
         else if (!string.IsNullOrEmpty(propertyFilter))
         {
-        string rowFilter2=propertyFilter;
-        if (webPart.trace) webPart.DebugLog += "<li>Property Filter Setting=" + rowFilter2;
+        string propertyRowFilter=propertyFilter;
+        if (webPart.trace) webPart.DebugLog += "<li>Property Filter Setting=" + propertyRowFilter;
 
-        if (rowFilter2.Contains("{filter}"))
+        if (propertyRowFilter.Contains("{filter}"))
         {
-        rowFilter2 = rowFilter2.Replace("{filter}", webPart.myField.Replace("{now","{today"));
+        propertyRowFilter = propertyRowFilter.Replace("{filter}", webPart.myField.Replace("{now","{today"));
         }
-        rowFilter2=rowFilter2.Replace("PercentComplete","PercentComplete2");
-        rowFilter2=rowFilter2.Replace("Created","Created2");
-        rowFilter2=rowFilter2.Replace("Created2'","Created'");
-        rowFilter2=rowFilter2.Replace("Modified","Modified2");
-        rowFilter2=rowFilter2.Replace("StartDate","StartDate2");
-        rowFilter2=rowFilter2.Replace("DueDate","DueDate2");
+        propertyRowFilter=propertyRowFilter.Replace("PercentComplete","PercentComplete2");
+        propertyRowFilter=propertyRowFilter.Replace("Created","Created2");
+        propertyRowFilter=propertyRowFilter.Replace("Created2'","Created'");
+        propertyRowFilter=propertyRowFilter.Replace("Modified","Modified2");
+        propertyRowFilter=propertyRowFilter.Replace("StartDate","StartDate2");
+        propertyRowFilter=propertyRowFilter.Replace("DueDate","DueDate2");
         for(int j=0;j<webPart.dateColumns.Count;++j)
         {
          string dc = (string)webPart.dateColumns[j];
-         rowFilter2 = rowFilter2.Replace(dc, dc + "2");
+         propertyRowFilter = propertyRowFilter.Replace(dc, dc + "2");
         }
-        if (rowFilter2.Contains("{"))
+        if (propertyRowFilter.Contains("{"))
         {
         SPUser currentUser = null;
         try
@@ -1114,52 +1114,52 @@ namespace AETaskRollupWebpart
          {
          if (webPart.trace) webPart.DebugLog += "<li>CurrentUser=" + currentUser.Name + "|" + currentUser.LoginName;
          string cValue5 = currentUser.Name.Replace("'", "''");
-         rowFilter2=rowFilter2.Replace("{username}",cValue5);
-         rowFilter2=rowFilter2.Replace("{uid}",currentUser.LoginName.Replace("'", "''"));
+         propertyRowFilter=propertyRowFilter.Replace("{username}",cValue5);
+         propertyRowFilter=propertyRowFilter.Replace("{uid}",currentUser.LoginName.Replace("'", "''"));
          }
         }
         catch(System.Exception localE){if(webPart.trace) webPart.DebugLog+="User Info Error: " + localE.Message;}
 
-        rowFilter2=rowFilter2.Replace("{today}","#" + DateTime.Today.ToString("d", CultureInfo.InvariantCulture) + "#");
-        if (rowFilter2.Contains("{datefilter}"))
+        propertyRowFilter=propertyRowFilter.Replace("{today}","#" + DateTime.Today.ToString("d", CultureInfo.InvariantCulture) + "#");
+        if (propertyRowFilter.Contains("{datefilter}"))
         { 
          DateTime dt1;
          if (DateTime.TryParse(webPart.myField,out dt1))
-         rowFilter2=rowFilter2.Replace("{datefilter}","#" + dt1.ToString("d", CultureInfo.InvariantCulture) + "#");
+         propertyRowFilter=propertyRowFilter.Replace("{datefilter}","#" + dt1.ToString("d", CultureInfo.InvariantCulture) + "#");
         }
         try
         {
-          if (rowFilter2.Contains("{today+"))
+          if (propertyRowFilter.Contains("{today+"))
          {
-          int p=rowFilter2.IndexOf("{today+");
-          int p2=rowFilter2.IndexOf("}",p+1);
+          int p=propertyRowFilter.IndexOf("{today+");
+          int p2=propertyRowFilter.IndexOf("}",p+1);
           if (p2 > 0)
           {
-           string s=rowFilter2.Substring(p+7,p2-p-7);
+           string s=propertyRowFilter.Substring(p+7,p2-p-7);
            if(webPart.trace)webPart.DebugLog+="<li>nbrDays="+s;
            short sd=Int16.Parse(s);
-           rowFilter2=rowFilter2.Substring(0,p) + "#" + DateTime.Today.AddDays(sd).ToString("d", CultureInfo.InvariantCulture)+"#" + rowFilter2.Substring(p2+1);
+           propertyRowFilter=propertyRowFilter.Substring(0,p) + "#" + DateTime.Today.AddDays(sd).ToString("d", CultureInfo.InvariantCulture)+"#" + propertyRowFilter.Substring(p2+1);
           }
          }
-          if (rowFilter2.Contains("{today-"))
+          if (propertyRowFilter.Contains("{today-"))
          {
-          int p=rowFilter2.IndexOf("{today-");
-          int p2=rowFilter2.IndexOf("}",p+1);
+          int p=propertyRowFilter.IndexOf("{today-");
+          int p2=propertyRowFilter.IndexOf("}",p+1);
           if (p2 > 0)
           {
-           string s=rowFilter2.Substring(p+7,p2-p-7);
+           string s=propertyRowFilter.Substring(p+7,p2-p-7);
            if(webPart.trace)webPart.DebugLog+="<li>nbrDays="+s;
            short sd=Int16.Parse(s);
-           rowFilter2=rowFilter2.Substring(0,p) + "#" + DateTime.Today.AddDays(-sd).ToString("d", CultureInfo.InvariantCulture)+"#" + rowFilter2.Substring(p2+1);
+           propertyRowFilter=propertyRowFilter.Substring(0,p) + "#" + DateTime.Today.AddDays(-sd).ToString("d", CultureInfo.InvariantCulture)+"#" + propertyRowFilter.Substring(p2+1);
           }
          }
         }
         catch (System.Exception localE)
         {
-         webPart.ErrorLog += "Property Filter Today Error:" + rowFilter2 + "<br>" + localE.Message;
+         webPart.ErrorLog += "Property Filter Today Error:" + propertyRowFilter + "<br>" + localE.Message;
         }
 
-        if (rowFilter2.Contains("{url"))
+        if (propertyRowFilter.Contains("{url"))
         {
         string curUrl= HttpContext.Current.Request.Url.AbsoluteUri;
         if (webPart.trace) webPart.DebugLog+="<li>Page URL="+pageUrl;
@@ -1168,24 +1168,24 @@ namespace AETaskRollupWebpart
         string[] urlParts = curUrl.Split(new char[1] {'/'});
         for (int j = 0; j < urlParts.Length; j++)
         {
-        rowFilter2=rowFilter2.Replace("{url" + j + "}", urlParts[j].Replace("'", "''"));
+        propertyRowFilter=propertyRowFilter.Replace("{url" + j + "}", urlParts[j].Replace("'", "''"));
         }
         }
 
-        if (rowFilter2.Contains("{"))
+        if (propertyRowFilter.Contains("{"))
         {
         foreach (string pKey in HttpContext.Current.Request.QueryString)
         {
          string pVal=HttpContext.Current.Request.QueryString[pKey].ToString();
          pVal=pVal.Replace("'","''");
          pVal=pVal.Replace(" OR ","','");
-         rowFilter2=rowFilter2.Replace("{" + pKey + "}",pVal);
+         propertyRowFilter=propertyRowFilter.Replace("{" + pKey + "}",pVal);
         }
         }
         }
         if (!string.IsNullOrEmpty(rowFilter))
-        { rowFilter = "(" + rowFilter + ") AND (" + rowFilter2 + ")"; }
-        else rowFilter = rowFilter2;
+        { rowFilter = "(" + rowFilter + ") AND (" + propertyRowFilter + ")"; }
+        else rowFilter = propertyRowFilter;
         }
         if (webPart.trace) webPart.DebugLog+="<li>Property Filter="+rowFilter;
 
@@ -1305,11 +1305,11 @@ namespace AETaskRollupWebpart
       try
       {
       webPart.Grid.DataBind();
-      int hideColDelt = 0;
-      if (!string.IsNullOrEmpty(webPart.groupBy)) hideColDelt=1;
+      int columnOffset = 0;
+      if (!string.IsNullOrEmpty(webPart.groupBy)) columnOffset=1;
       for (int k = 0; k < webPart.headers.Length; k++)
       {
-      if (webPart.headers[k].StartsWith("!") || (!string.IsNullOrEmpty(webPart.groupBy) && webPart.hideGroupBy && (webPart.headers[k] == webPart.groupBy || webPart.columns[k] == webPart.groupBy))) webPart.Grid.Columns[k+hideColDelt].Visible = false;
+      if (webPart.headers[k].StartsWith("!") || (!string.IsNullOrEmpty(webPart.groupBy) && webPart.hideGroupBy && (webPart.headers[k] == webPart.groupBy || webPart.columns[k] == webPart.groupBy))) webPart.Grid.Columns[k+columnOffset].Visible = false;
       }
       }
 

@@ -33,7 +33,7 @@ namespace AETaskRollupWebpart
             public string referrerUrl;
             public bool showEditForm;
             /// <summary>"parentUrl/list title" of every row taken so far, for itemsperlist.</summary>
-            public ArrayList Libra;
+            public ArrayList rowListNames;
             public int count;
             public DataTable dt;
             public DataView dataView;
