@@ -477,7 +477,7 @@ namespace AETaskRollupWebpart
             // Only the first placeholder found is replaced, because the branches are exclusive.
             if (preset.Contains("{uid}"))
             {
-              String userId = HttpContext.Current.User.Identity.Name.ToString();
+              String userId = HttpContext.Current.User.Identity.Name;
               if (userId.Contains("@"))
               {
                 userId = userId.Split('@')[0];

@@ -233,7 +233,6 @@ namespace AETaskRollupWebpart
           }
           if (isInclude && !skipList)
           {
-          int j=0;
           if (webPart.trace) webPart.DebugLog += "|including..";
            string parentWebUrl = myList.ParentWebUrl;
            if (parentWebUrl == "/") parentWebUrl = "";
@@ -602,8 +601,6 @@ namespace AETaskRollupWebpart
             {
              row[col.Caption] = " ";
             }
-
-            j++;
            }
            foreach (string user in expandedUsers)
            {
@@ -1030,13 +1027,11 @@ namespace AETaskRollupWebpart
              {
               SPUser currentUser = null;
               try{
-                 SPWeb mWeb = SPContext.Current.Web;
-                 currentUser = mWeb.CurrentUser;
+                 currentUser = SPContext.Current.Web.CurrentUser;
               if(currentUser!=null)
               {
                if (webPart.trace) webPart.DebugLog += "<li>CurrentUser=" + currentUser.Name + "|" + currentUser.LoginName;
-               string cValue5 = currentUser.Name.Replace("'", "''");
-               kpf=kpf.Replace("{username}",cValue5);
+               kpf=kpf.Replace("{username}",currentUser.Name.Replace("'", "''"));
                kpf = kpf.Replace("{uid}", currentUser.LoginName.Replace("'", "''"));
               }
               }catch(System.Exception localE){if (webPart.trace) webPart.DebugLog+="User Info Error: " + localE.Message;}
@@ -1107,14 +1102,12 @@ namespace AETaskRollupWebpart
         SPUser currentUser = null;
         try
         {
-        SPWeb mWeb = SPContext.Current.Web;
-        currentUser = mWeb.CurrentUser;
+        currentUser = SPContext.Current.Web.CurrentUser;
 
         if(currentUser!=null)
          {
          if (webPart.trace) webPart.DebugLog += "<li>CurrentUser=" + currentUser.Name + "|" + currentUser.LoginName;
-         string cValue5 = currentUser.Name.Replace("'", "''");
-         propertyRowFilter=propertyRowFilter.Replace("{username}",cValue5);
+         propertyRowFilter=propertyRowFilter.Replace("{username}",currentUser.Name.Replace("'", "''"));
          propertyRowFilter=propertyRowFilter.Replace("{uid}",currentUser.LoginName.Replace("'", "''"));
          }
         }
@@ -1176,7 +1169,7 @@ namespace AETaskRollupWebpart
         {
         foreach (string pKey in HttpContext.Current.Request.QueryString)
         {
-         string pVal=HttpContext.Current.Request.QueryString[pKey].ToString();
+         string pVal=HttpContext.Current.Request.QueryString[pKey];
          pVal=pVal.Replace("'","''");
          pVal=pVal.Replace(" OR ","','");
          propertyRowFilter=propertyRowFilter.Replace("{" + pKey + "}",pVal);
@@ -1231,13 +1224,11 @@ namespace AETaskRollupWebpart
               {
               SPUser currentUser = null;
               try{
-                 SPWeb mWeb = SPContext.Current.Web;
-                 currentUser = mWeb.CurrentUser;
+                 currentUser = SPContext.Current.Web.CurrentUser;
               if(currentUser!=null)
               {
                if (webPart.trace) webPart.DebugLog += "<li>CurrentUser=" + currentUser.Name + "|" + currentUser.LoginName;
-               string cValue5 = currentUser.Name.Replace("'", "''");
-               hlfilter=hlfilter.Replace("{username}",cValue5);
+               hlfilter=hlfilter.Replace("{username}",currentUser.Name.Replace("'", "''"));
                hlfilter = hlfilter.Replace("{uid}", currentUser.LoginName.Replace("'", "''"));
               }
               }catch(System.Exception localE){if(webPart.trace) webPart.DebugLog+="User Info Error: " + localE.Message;}
@@ -1372,7 +1363,7 @@ namespace AETaskRollupWebpart
                    if (!(bool)skipColumns[k])
                    {
                    if (writtenCol) webPart.Context.Response.Write(webPart.csvSep);
-                   gridValue = gvr.Cells[k].Text.ToString ().Replace(webPart.csvSep, "");
+                   gridValue = gvr.Cells[k].Text.Replace(webPart.csvSep, "");
                    gridValue =gridValue.Replace("&nbsp","");
                    gridValue =gridValue.Replace(System.Environment.NewLine, " ");
                    gridValue = gridValue.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
