@@ -225,9 +225,9 @@ namespace AETaskRollupWebpart
            {
             int ID=int.Parse(row["ID"].ToString());
             SPListItem myItem = myList.GetItemById(ID);
-            Boolean bFlag = myItem.DoesUserHavePermissions(currentUser, SPBasePermissions.ViewListItems);
-            if (webPart.trace) webPart.DebugLog += "<br><b>" + ID + "</b>:Access=" + bFlag;
-            if (!bFlag) { row.Delete(); isInclude = false;} 
+            Boolean hasAccess = myItem.DoesUserHavePermissions(currentUser, SPBasePermissions.ViewListItems);
+            if (webPart.trace) webPart.DebugLog += "<br><b>" + ID + "</b>:Access=" + hasAccess;
+            if (!hasAccess) { row.Delete(); isInclude = false;} 
 
            }
           }
@@ -388,13 +388,13 @@ namespace AETaskRollupWebpart
               if (!newUrl.StartsWith("http")) newUrl = newUrl.Replace("//", "/");
               string linkStart = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + newUrl+"', title:'"+
                         webPart.addNewItemTooltip + "', dialogReturnValueCallback:RefreshCallback})}tdql1();\" href=\"#\">";
-               string newTabTitle = webPart.addNewItem;
-               if (newTabTitle.EndsWith (".jpg")
-                || newTabTitle.EndsWith (".gif") 
-                || newTabTitle.EndsWith (".png"))
-                         newTabTitle="<img src='" + webPart.addNewItem + "' border=0 title='"
+               string newItemLabel = webPart.addNewItem;
+               if (newItemLabel.EndsWith (".jpg")
+                || newItemLabel.EndsWith (".gif") 
+                || newItemLabel.EndsWith (".png"))
+                         newItemLabel="<img src='" + webPart.addNewItem + "' border=0 title='"
                                      + webPart.addNewItemTooltip +"..'>";
-              row[col.Caption] = linkStart + newTabTitle + "</a>";
+              row[col.Caption] = linkStart + newItemLabel + "</a>";
             }
             else if (col.Caption == "Author" || col.Caption == "AssignedTo" ||
                  col.Caption == "Editor" || userAsSingle)

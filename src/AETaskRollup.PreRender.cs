@@ -274,10 +274,10 @@ namespace AETaskRollupWebpart
 
                 builder.query = new SPSiteDataQuery();
 
-                string maxll = "";
+                string listLimitAttribute = "";
                 if (!string.IsNullOrEmpty(this.maxListLimit))
                 {
-                    maxll = " MaxListLimit=\"" + this.maxListLimit + "\"";
+                    listLimitAttribute = " MaxListLimit=\"" + this.maxListLimit + "\"";
                 }
 
                 string serverTemplate = "107";
@@ -355,7 +355,7 @@ namespace AETaskRollupWebpart
                         }
                         if (includeLists.StartsWith("%7B"))
                         {
-                            string lx = "";
+                            string listElements = "";
                             foreach (string listId in includeLists.Split(';'))
                             {
                                 string li = listId;
@@ -366,9 +366,9 @@ namespace AETaskRollupWebpart
                                 {
                                     this.DebugLog += "<li>List ID=" + li;
                                 }
-                                lx = lx + "<List ID=\"" + SecurityElement.Escape(li) + "\" />";
+                                listElements = listElements + "<List ID=\"" + SecurityElement.Escape(li) + "\" />";
                             }
-                            builder.query.Lists = "<Lists>" + lx + "</Lists>";
+                            builder.query.Lists = "<Lists>" + listElements + "</Lists>";
                             builder.hasIncludes = false;
                         }
                         listsSelected = true;
@@ -384,7 +384,7 @@ namespace AETaskRollupWebpart
                         includeLists = includeLists.Replace("{site}", SPContext.Current.Web.ServerRelativeUrl.Substring(1) + "/");
                     }
 
-                    builder.query.Lists = "<Lists ServerTemplate=\"" + SecurityElement.Escape(serverTemplate) + "\"" + maxll + "/>";
+                    builder.query.Lists = "<Lists ServerTemplate=\"" + SecurityElement.Escape(serverTemplate) + "\"" + listLimitAttribute + "/>";
                 }
 
                 if (this.trace)

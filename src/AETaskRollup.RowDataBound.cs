@@ -201,8 +201,8 @@ namespace AETaskRollupWebpart
                             {
                                 if (trace)
                                     DebugLog += "<li>DueDate:" + s;
-                                DateTime dTest = DateTime.Parse(s);
-                                bool isRed = dTest < siteNow; // display dates in the past in red
+                                DateTime dueDate = DateTime.Parse(s);
+                                bool isRed = dueDate < siteNow; // display dates in the past in red
                                 if(trace)
                                     DebugLog += "|" + isRed + "|" + status;
                                 if (isRed && status!="completed.gif" && status != "Completed")
@@ -210,8 +210,8 @@ namespace AETaskRollupWebpart
                                 if (formats[i] == "/verbose")
                                 {
                                     string verbose = "";
-                                    TimeSpan ts = siteNow - dTest;
-                                    if (dTest == siteNow)
+                                    TimeSpan ts = siteNow - dueDate;
+                                    if (dueDate == siteNow)
                                     {
                                         verbose = "Today";
                                     }
@@ -220,13 +220,13 @@ namespace AETaskRollupWebpart
                                         if (ts.Days == 1)
                                             verbose = "Yesterday";
                                         else
-                                            verbose = SPUtility.TimeDeltaAsString(dTest, siteNow);
+                                            verbose = SPUtility.TimeDeltaAsString(dueDate, siteNow);
                                     }
                                     else if (ts.Days == -1)
                                         verbose = "Tomorrow";
                                     else
                                     {
-                                        verbose = SPUtility.TimeDeltaAsString(siteNow, dTest);
+                                        verbose = SPUtility.TimeDeltaAsString(siteNow, dueDate);
                                         verbose = "in " + verbose.Replace(" ago", "");
                                     }
 
@@ -234,7 +234,7 @@ namespace AETaskRollupWebpart
                                 }
                                 else if (formats[i].StartsWith("/days"))
                                 {
-                                    TimeSpan ts = dTest - siteNow;
+                                    TimeSpan ts = dueDate - siteNow;
                                     String dayDiff = ts.Days.ToString() + " ";
                                     if (formats[i].Contains("~"))
                                     {
