@@ -375,7 +375,7 @@ namespace AETaskRollupWebpart
                                     else
                                     {
                                         if (popup)
-                                            e.Row.Cells[k].Text = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlDecode(s)) + "', title:'Details'})}tdql1();\" href=\"#\">" + sl + "</a>";
+                                            e.Row.Cells[k].Text = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlDecode(s))) + "', title:'Details'})}tdql1();\" href=\"#\">" + sl + "</a>";
                                         else
                                             e.Row.Cells[k].Text = "<a href='" + s + "'>" + sl + "</a>";
                                     }

@@ -46,6 +46,7 @@ namespace AETaskRollup.Tests
             string page = site.Get("/popup.aspx").Text;
             Assert.Contains("<td>&lt;b&gt;bold&lt;/b&gt;</td>", Row(page, "Alpha"));
             Assert.Contains("showModalDialog({url:'http://example.test/c\\u0027x', title:'Details'})}tdql1();\" href=\"#\"> Charlie page</a>", Row(page, "Charlie"));
+            Assert.Contains("showModalDialog({url:'http://example.test/\\&quot;f\\&quot;', title:'Details'})}tdql1();\" href=\"#\"> Foxtrot page</a>", Row(page, "Foxtrot"));
         }
 
         [Fact]
